@@ -74,8 +74,8 @@ namespace WeldeVel.BloomFilterWrapper
                                      spCalUdsMatchFile.Elapsed.Milliseconds);
                     CheckBitsForKey(md5, bits);
                     string bitsLine                  = "";
-                    uint   numberOfHashFuntions1=BloomFilterDllMethdods.GetNumberOfHashFunctions(_bloomFilter);
-                    for ( int i = 0 ; i < numberOfHashFuntions1 ;i++ )
+                    uint   numberOfHashFunctions=BloomFilterDllMethdods.GetNumberOfHashFunctions(_bloomFilter);
+                    for ( int i = 0 ; i < numberOfHashFunctions ;i++ )
                     {
                         bitsLine = bitsLine + bits[i] + ", ";
                     }
