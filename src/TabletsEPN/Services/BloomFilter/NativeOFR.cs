@@ -59,19 +59,19 @@ namespace WeldeVel.BloomFilterWrapper
             try
             {
                 Log.DebugFormat(_source, "Check if the md5: '{0}' exist in BloomFilter", md5);
-                Stopwatch spCalUdsMatchFile = new Stopwatch();
-                spCalUdsMatchFile.Start();
+                Stopwatch checkStopwatch = new Stopwatch();
+                checkStopwatch.Start();
                 result = BloomFilterDllMethdods.DoesKeyExistInBloomFilter(_bloomFilter, md5);
-                spCalUdsMatchFile.Stop();
+                checkStopwatch.Stop();
                 if (result == ERROR_TYPE.MD5_DOES_NOT_EXIST_IN_THE_BLOOM_FILTER)
                 {
                     Log.DebugFormat(_source, "The md5 does not exist in the BloomFilter. Calculation time was: '{0}' ms", 
-                                     spCalUdsMatchFile.Elapsed.Milliseconds);
+                                     checkStopwatch.Elapsed.Milliseconds);
                 }
                 else if (result == ERROR_TYPE.MD5_EXIST_IN_THE_BLOOM_FILTER)
                 {
                     Log.DebugFormat(_source, "The md5 exist in the BloomFilter. Calculation time was: '{0}' ms", 
-                                     spCalUdsMatchFile.Elapsed.Milliseconds);
+                                     checkStopwatch.Elapsed.Milliseconds);
                     CheckBitsForKey(md5, bits);
                     string bitsLine                  = "";
                     uint   numberOfHashFunctions=BloomFilterDllMethdods.GetNumberOfHashFunctions(_bloomFilter);
